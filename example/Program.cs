@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -109,16 +110,21 @@ internal static class Program
                 PauseHandler.paused = w[0] == "pause";
                 break;
             case "click":
+                if (w.Length < 2)
+                {
+                    throw new ArgumentException("Use: click <text>");
+                }
                 GUILayout.Click = line.Substring(line.IndexOf("click") + 5).Trim();
                 break;
             case "set":
+                PluginInfo info;
                 ConfigEntry<bool> e;
                 bool on;
                 if (w.Length != 4 || !bool.TryParse(w[3], out on))
                 {
                     throw new ArgumentException("Use: set <section> <key> true|false");
                 }
-                if (!Chainloader.PluginInfos["interpretation"].Instance.Config.TryGetEntry(w[1], w[2], out e))
+                if (!Chainloader.PluginInfos.TryGetValue("interpretation", out info) || !info.Instance.Config.TryGetEntry(w[1], w[2], out e))
                 {
                     throw new ArgumentException("No setting " + w[1] + "/" + w[2]);
                 }
