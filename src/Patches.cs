@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -280,6 +281,13 @@ namespace Interpretation
 
         private NImage[] images = new NImage[0];
         private float rescan;
+        /// <summary>
+        /// The sprite each Image was last given here and the rect size it was left at. While the
+        /// rect keeps that size it still fits that sprite, even if game code has put the original
+        /// back since.
+        /// </summary>
+        private readonly Dictionary<NImage, Sprite> given = new Dictionary<NImage, Sprite>();
+        private readonly Dictionary<NImage, Vector2> left = new Dictionary<NImage, Vector2>();
 
         private void LateUpdate()
         {
@@ -314,10 +322,18 @@ namespace Interpretation
                 {
                     continue;
                 }
-                // Resize runs before the sprite is replaced because it still needs the old
-                // sprite's size.
-                Resize(im.rectTransform, from, to);
+                // Resize runs before the sprite is replaced because it still needs the size of
+                // the sprite the rect fits.
+                Sprite fits;
+                Vector2 size;
+                if (!given.TryGetValue(im, out fits) || !left.TryGetValue(im, out size) || !size.Equals(im.rectTransform.rect.size))
+                {
+                    fits = from;
+                }
+                Resize(im.rectTransform, fits, to);
                 im.sprite = to;
+                given[im] = to;
+                left[im] = im.rectTransform.rect.size;
             }
         }
 

@@ -222,6 +222,12 @@ public class PluginTests
         Assert.Equal(new Vector2(150f, 150f), im.rectTransform.rect.size);
         Assert.Equal(new Vector2(-25f, -25f), im.rectTransform.anchoredPosition);
 
+        // Game code puts the original back without resizing; the rect keeps its fitted size.
+        im.sprite = vanilla;
+        Frame();
+        Assert.Equal("walk", im.sprite.texture.name);
+        Assert.Equal(new Vector2(150f, 150f), im.rectTransform.rect.size);
+
         Setting("Characters", "Milky").Value = false;
         Frame();
         Assert.Same(vanilla, im.sprite);
