@@ -13,7 +13,6 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using NImage = UnityEngine.UI.Image;
 
 namespace Interpretation
 {
@@ -279,15 +278,15 @@ namespace Interpretation
     {
         public WoundView view;
 
-        private NImage[] images = new NImage[0];
+        private Image[] images = new Image[0];
         private float rescan;
         /// <summary>
         /// The sprite each Image was last given here and the rect size it was left at. While the
         /// rect keeps that size it still fits that sprite, even if game code has put the original
         /// back since.
         /// </summary>
-        private readonly Dictionary<NImage, Sprite> given = new Dictionary<NImage, Sprite>();
-        private readonly Dictionary<NImage, Vector2> left = new Dictionary<NImage, Vector2>();
+        private readonly Dictionary<Image, Sprite> given = new Dictionary<Image, Sprite>();
+        private readonly Dictionary<Image, Vector2> left = new Dictionary<Image, Vector2>();
 
         private void LateUpdate()
         {
@@ -307,11 +306,11 @@ namespace Interpretation
             if (rescan <= 0f)
             {
                 rescan = 1f;
-                images = GetComponentsInChildren<NImage>(true);
+                images = GetComponentsInChildren<Image>(true);
             }
             for (int i = 0; i < images.Length; i++)
             {
-                NImage im = images[i];
+                Image im = images[i];
                 if (im == null)
                 {
                     continue;

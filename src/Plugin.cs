@@ -8,12 +8,8 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using System;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
-using UImage = UnityEngine.UI.Image;
 
 namespace Interpretation
 {
