@@ -107,7 +107,7 @@ namespace Interpretation
                 }
                 try
                 {
-                    using (System.IO.Stream s = asm.GetManifestResourceStream(name))
+                    using (Stream s = asm.GetManifestResourceStream(name))
                     {
                         // Read may return fewer bytes than asked, hence the loop. If the stream
                         // ends early, the rest of the buffer stays zero.

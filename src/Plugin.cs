@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace Interpretation
 {
-    [BepInPlugin("interpretation", "Interpretation", "1.2.0")]
+    [BepInPlugin("interpretation", "Interpretation", Version)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Version = "1.2.0";
